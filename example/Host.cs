@@ -127,8 +127,9 @@ namespace Example
         /// <summary>The skeleton resource's path and the animation of the first sprite at or below the node.</summary>
         public static (string, string, bool) Look(Node node)
         {
-            var state = Sprite(node).get_animation_state();
-            return (Sprite(node).Get("skeleton_data_res").As<Resource>()?.ResourcePath, state.Animation, state.Loop);
+            var sprite = Sprite(node);
+            var state = sprite.get_animation_state();
+            return (sprite.Get("skeleton_data_res").As<Resource>()?.ResourcePath, state.Animation, state.Loop);
         }
 
         private static void Report(string place, Player player, Node node)

@@ -10,6 +10,7 @@ using MegaCrit.Sts2.Core.Models.Characters;
 using MegaCrit.Sts2.Core.Nodes.Combat;
 using MegaCrit.Sts2.Core.Nodes.Rooms;
 using MegaCrit.Sts2.Core.Nodes.RestSite;
+using MegaCrit.Sts2.Core.Nodes.Screens.Shops;
 
 namespace Test.Scripts
 {
@@ -158,13 +159,13 @@ namespace Test.Scripts
         /// <summary>
         /// 动态替换商人渲染节点骨架皮肤的 Harmony Patch。
         /// </summary>
-        [HarmonyPatch(typeof(global::MegaCrit.Sts2.Core.Nodes.Screens.Shops.NMerchantCharacter), "_Ready")]
+        [HarmonyPatch(typeof(NMerchantCharacter), "_Ready")]
         private static class NMerchantCharacter_Ready_Patch
         {
-            private static void Postfix(global::MegaCrit.Sts2.Core.Nodes.Screens.Shops.NMerchantCharacter __instance)
+            private static void Postfix(NMerchantCharacter __instance)
             {
                 // 1. 获取所在的商人房间实例
-                var merchantRoom = global::MegaCrit.Sts2.Core.Nodes.Rooms.NMerchantRoom.Instance;
+                var merchantRoom = NMerchantRoom.Instance;
                 // Outside a merchant room there is no player list to match against, so nothing
                 // changes.
                 if (merchantRoom == null) return;
@@ -211,10 +212,10 @@ namespace Test.Scripts
         // 篝火休息场景渲染补丁：替换角色皮肤并根据当前幕地图设置专属休息循环
         // ============================================================
 
-        [HarmonyPatch(typeof(global::MegaCrit.Sts2.Core.Nodes.RestSite.NRestSiteCharacter), "_Ready")]
+        [HarmonyPatch(typeof(NRestSiteCharacter), "_Ready")]
         private static class NRestSiteCharacter_Ready_Patch
         {
-            private static void Postfix(global::MegaCrit.Sts2.Core.Nodes.RestSite.NRestSiteCharacter __instance)
+            private static void Postfix(NRestSiteCharacter __instance)
             {
                 if (__instance.Player?.Character == null) return;
 

@@ -112,15 +112,15 @@ namespace Test.Scripts
             private static void Postfix(NCreature __instance)
             {
                 // 1. 获取关联的怪物 Entity 和 角色 Character Model 实例
-                var creatureModel = __instance?.Entity?.Player?.Character;
+                var characterModel = __instance?.Entity?.Player?.Character;
                 // Creatures without a player character, such as monsters, are left untouched.
-                if (creatureModel == null)
+                if (characterModel == null)
                 {
                     return;
                 }
 
                 // 2. 获取对应皮肤资源
-                var skinData = GetSkinData(creatureModel.GetType());
+                var skinData = GetSkinData(characterModel.GetType());
                 if (skinData == null)
                 {
                     return;

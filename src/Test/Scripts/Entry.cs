@@ -85,7 +85,7 @@ namespace Test.Scripts
             }
 
             // 3. 使用官方的 ResourceLoader.Load 加载对应的 .tres 资源
-            // 参数「ReuseCache」使得引擎底层会自动返回已经实例化到内存中的同路径资源引用
+            // 参数「CacheMode.Reuse」使得引擎底层会自动返回已经实例化到内存中的同路径资源引用
             var skinData = ResourceLoader.Load<Resource>(path, null, ResourceLoader.CacheMode.Reuse);
 
             // 4. 如果加载成功，存入缓存字典以便下次快速获取

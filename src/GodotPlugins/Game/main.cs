@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using Godot;
 using Godot.Bridge;
 using Godot.NativeInterop;
-using Test;
 
 #pragma warning disable CA1050 // Declare types in namespaces
 
